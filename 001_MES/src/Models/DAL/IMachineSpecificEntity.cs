@@ -1,0 +1,7 @@
+namespace MES.Models.DAL
+{
+    public interface IMachineSpecificEntity
+    {
+        int MachineId { get; set; }
+    }
+}

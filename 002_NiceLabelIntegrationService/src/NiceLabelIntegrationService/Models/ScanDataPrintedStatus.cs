@@ -1,0 +1,9 @@
+namespace NiceLabelIntegrationService.Models;
+
+enum ScanDataPrintedStatus
+{
+    QueuedForPrint = 0,
+    PrintSuccess = 1,
+    PrintFailure = 2
+
+}
