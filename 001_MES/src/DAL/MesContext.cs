@@ -46,15 +46,7 @@ namespace MES.DAL
                 return;
             }
 
-            var s = sqlSettings.Value;
-            var port = s.Port.HasValue ? $",{s.Port}" : "";
-            var sqlCon = $"Server={s.Host}{port};" +
-                         $"Database={s.Database};" +
-                         $"User Id={s.Username};" +
-                         $"Password={s.Password};" +
-                         "TrustServerCertificate=True";
-
-            optionsBuilder.UseSqlServer(sqlCon);
+            optionsBuilder.UseSqlServer(sqlSettings.Value.CreateConnectionString());
 
             base.OnConfiguring(optionsBuilder);
         }

@@ -1,6 +1,5 @@
 namespace MES.DAL
 {
-    using MES.Config;
     using MES.Models;
     using MES.Models.DAL;
     using Microsoft.EntityFrameworkCore;
@@ -17,11 +16,18 @@ namespace MES.DAL
         private readonly MachineContext _machineContext;
         private readonly MesContext _db;
 
+        /// <summary>For the database itself (Migrate), with no machine to scope rows by.</summary>
+        public MesContextManager() : this(null!)
+        {
+        }
+
         public MesContextManager(MachineContext machineContext)
         {
             _machineContext = machineContext;
 
-            _db = new MesContext();
+#pragma warning disable CS0618 // the contexts are to be made here only
+            _db = string.IsNullOrEmpty(MESConfig.Global?.DatabasePath) ? new MesContext() : new SqlLiteMesContext();
+#pragma warning restore CS0618
         }
 
         public IQueryable<FinalAssemblyScan> FinalAssemblyScans =>

@@ -1,9 +1,7 @@
 using MES.DAL;
 using MES.Managers;
 using MES.Models;
-using MES.Models.APIHelper;
 using MES.Models.DAL;
-using MES.Models.OrderTransfer;
 using Microsoft.Extensions.Configuration;
 using Opc.UaFx;
 using OpcUA.Common;
@@ -74,7 +72,7 @@ namespace MES.Jobs
         #endregion
 
         private readonly MachineContext _machineContext;
-        ObcValue<bool> trigger = new();
+        ObcValue<bool> trigger;
         private DateTime lastUsedTriggerDateTime = DateTime.MinValue;
 
         public PalletInfeedJob(MachineContext machineContext)

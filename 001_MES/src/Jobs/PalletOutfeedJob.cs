@@ -1,8 +1,6 @@
 using MES.DAL;
 using MES.Managers;
-using MES.Models.APIHelper;
 using MES.Models;
-using MES.Models.OrderTransfer;
 using Opc.UaFx;
 using OpcUA.Common;
 using System;
@@ -104,7 +102,7 @@ namespace MES.Jobs
         #endregion
 
         private readonly MachineContext _machineContext;
-        ObcValue<bool> trigger = new();
+        ObcValue<bool> trigger;
         private DateTime lastUsedTriggerDateTime = DateTime.MinValue;
 
         public PalletOutfeedJob(MachineContext machineContext)

@@ -202,7 +202,7 @@ namespace MES.Jobs
 				}
 
 				var recipeAsJson = recipeFromOpc.ToJson();
-				var recipeToSave = new DAL.Recipe { IndexName = indexName, DataJson = recipeAsJson };
+				var recipeToSave = new Recipe { IndexName = indexName, DataJson = recipeAsJson };
 
 				RecipeDalManager.Create(mesContext, recipeToSave);
 				mesContext.SaveChanges();

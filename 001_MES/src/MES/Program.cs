@@ -66,24 +66,6 @@ public class Program
             Console.WriteLine($"{nameof(TEST_WRITE)}: {TEST_WRITE}");
             Console.WriteLine($"{nameof(IGNORE_KEEPALIVE_LOGGING)}: {IGNORE_KEEPALIVE_LOGGING}");
 
-            try
-            {
-                bool hasArgumentUpgrade = HasArgument(args, "upgrade");
-                if (hasArgumentUpgrade)
-                {
-                    Console.Write("Running migration... ");
-                    using (MesContextManager mesContext = new MesContextManager())
-                    {
-                        mesContext.Migrate();
-                        Console.WriteLine("OK");
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Console.Error.WriteLine("Exception: " + ex.Message);
-            }
-
             ServiceParameters serviceParameters = new ServiceParameters()
             {
                 ApplicationName = "MES",
@@ -122,6 +104,24 @@ public class Program
 
             MESConfig config = configurationRoot.GetSection(serviceParameters.ConfigSection).Get<MESConfig>()!;
             MESConfig.SetGlobalConfig(config);
+
+            try
+            {
+                bool hasArgumentUpgrade = HasArgument(args, "upgrade");
+                if (hasArgumentUpgrade)
+                {
+                    Console.Write("Running migration... ");
+                    using (MesContextManager mesContext = new MesContextManager())
+                    {
+                        mesContext.Migrate();
+                        Console.WriteLine("OK");
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine("Exception: " + ex.Message);
+            }
 
             TopshelfExitCode rc = HostFactory.Run(host =>
             {

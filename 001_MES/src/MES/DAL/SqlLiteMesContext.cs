@@ -12,7 +12,7 @@ namespace MES.DAL
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
-            _ = optionsBuilder.UseSqlite(@"Data Source=c:\MES\db.sqlite");
+            _ = optionsBuilder.UseSqlite($"Data Source={MESConfig.Global?.DatabasePath ?? @"c:\MES\db.sqlite"}");
         }
     }
 }

@@ -46,7 +46,7 @@ namespace MES.Jobs
             }
         }
 
-        private ObcValue<bool>? trigger;
+        private ObcValue<bool> trigger;
         private DateTime lastUsedTriggerDateTime;
 
         public IEnumerable<OpcNodeId> GetReadTagNames()

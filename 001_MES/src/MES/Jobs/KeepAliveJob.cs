@@ -23,7 +23,7 @@ namespace MES.Jobs
         {
         }
 
-        private ObcValue<bool>? keepAlive;
+        private ObcValue<bool> keepAlive;
 
         public IEnumerable<OpcNodeId> GetReadTagNames()
         {

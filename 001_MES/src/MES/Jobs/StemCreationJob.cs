@@ -16,7 +16,7 @@ namespace MES.Jobs
         private readonly OpcNodeId _tagDataIndexNumber;
 
         private readonly MachineContext _machineContext;
-        private ObcValue<bool> trigger = new ObcValue<bool>();
+        private ObcValue<bool> trigger;
         private DateTime lastUsedTriggerDateTime = new DateTime();
 
         public StemCreationJob(MachineContext machineContext)

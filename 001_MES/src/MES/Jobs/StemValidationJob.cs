@@ -19,7 +19,7 @@ namespace MES.Jobs
 
 
         private readonly MachineContext _machineContext;
-        private ObcValue<bool> trigger = new ObcValue<bool>();
+        private ObcValue<bool> trigger;
         private DateTime lastUsedTriggerDateTime = new DateTime();
 
         public StemValidationJob(MachineContext machineContext)

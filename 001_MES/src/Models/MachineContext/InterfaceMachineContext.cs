@@ -1,7 +1,5 @@
 namespace MES.Models
 {
-    using MES.Models.ObcApi.Read;
-    using MES.Models.ObcApi.Write;
     using OpcUA.Common;
 
     public enum WriteResult

@@ -1,5 +1,4 @@
 using MES;
-using MES.Exceptions;
 using MES.Jobs;
 using MES.Managers;
 using MES.Models;
@@ -45,7 +44,7 @@ class FinalAssemblyScanJob : IJob
     {
         if (obcValueChange.Tag.ValueAsString == _TagTrigger.ValueAsString)
         {
-            DataManager.TryCastGet(obcValueChange, out trigger);
+            DataManager.TryCastGet(obcValueChange, ref trigger);
         }
     }
 

@@ -36,7 +36,7 @@ public class NiceLabelKeepAliveJob : IJob, IKeepAliveJob
     {
         if (obcValueChange.Tag.ValueAsString == TagKeepAlive.ValueAsString)
         {
-            DataManager.TryCastGet(obcValueChange, out keepAlive);
+            DataManager.TryCastGet(obcValueChange, ref keepAlive);
         }
     }
 

@@ -16,6 +16,6 @@ namespace MES.Models.DAL
         public bool Finished { get; set; }
 
         public DateTime? FinishedDateTime { get; set; }
-        public required string FinishedDataJson { get; set; }
+        public required string? FinishedDataJson { get; set; }
     }
 }
