@@ -24,6 +24,16 @@ public class DalRuleTests
     }
 
     [Fact]
+    public void StemDalManager_CreateFakeData_stores_stems_that_can_be_found_by_DMC()
+    {
+        using MesContextManager db = MesFixture.OpenDatabase(NewDatabase());
+        StemDalManager.CreateFakeData(db, 10, 2);
+        db.SaveChanges();
+
+        Assert.Equal("11", StemDalManager.GetByDMC(db, "DMC-11").IndexNumber);
+    }
+
+    [Fact]
     public void RecipeDalManager_Update_adds_the_next_version_and_returns_null_for_an_unknown_index()
     {
         using MesContextManager db = MesFixture.OpenDatabase(NewDatabase());

@@ -75,6 +75,7 @@ public class MesJobTests(MesFixture fixture) : IClassFixture<MesFixture>
 
         _plc.Run(toMes + "bRequestStemValidation", (toMes + "sDMC", "DMC-300"), (fromMes + "sErrorCause", "pending"));
         _plc.Expect((fromMes + "bStemValidationDone", true), (fromMes + "bError", false), (fromMes + "sStemIndexNumber", "IDX-3"), (fromMes + "sErrorCause", ""));
+        Assert.DoesNotContain("StemValidationResponse error", fixture.Mes.Output);
 
         _plc.Run(toMes + "bRequestStemValidation", (toMes + "sDMC", "DMC-301"));
         _plc.Expect((fromMes + "bStemValidationDone", false), (fromMes + "bError", true), (fromMes + "sStemIndexNumber", ""), (fromMes + "sErrorCause", "No STEM found for DMC 'DMC-301'"));

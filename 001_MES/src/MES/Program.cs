@@ -121,6 +121,8 @@ public class Program
             catch (Exception ex)
             {
                 Console.Error.WriteLine("Exception: " + ex.Message);
+                Environment.ExitCode = -1;
+                return;
             }
 
             TopshelfExitCode rc = HostFactory.Run(host =>

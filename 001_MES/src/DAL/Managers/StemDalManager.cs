@@ -13,7 +13,8 @@ namespace MES.DAL
                 db.Add(new Stem()
                 {
                     IndexNumber = (startIndexNumber + i).ToString(),
-                    DMC = $"DMC-{startIndexNumber + i}"
+                    DMC = $"DMC-{startIndexNumber + i}",
+                    ProductionOrder = $"PO-{startIndexNumber + i}"
                 });
             }
         }

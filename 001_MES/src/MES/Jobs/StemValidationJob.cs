@@ -75,8 +75,6 @@ namespace MES.Jobs
 
                 using (MesContextManager db = new(_machineContext))
                 {
-                    response.SetError("No validation step has been implemented");
-
                     if (!_machineContext.OpcUaManager.TryReadNodeValue(_tagTriggerDataDmc, out string? dmc, out string? resultDmc))
                     {
                         response.SetError("Could not read DMC value: " + resultDmc);

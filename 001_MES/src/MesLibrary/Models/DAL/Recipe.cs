@@ -21,6 +21,7 @@ namespace MES.Models.DAL
             return new Recipe()
             {
                 Id = this.Id,
+                MachineId = this.MachineId,
                 Version = this.Version,
                 CreatedDateTime = this.CreatedDateTime,
                 IndexName = this.IndexName,
