@@ -9,7 +9,7 @@ namespace MES.Jobs
 {
     class FinalAssemblyScanJob : IJob
     {
-        private readonly OpcNodeId _TagTrigger;
+        private readonly OpcNodeId _tagTrigger;
         private readonly OpcNodeId _tagDataDmc;
         private readonly OpcNodeId _tagDataProductionOrder;
         private readonly OpcNodeId _tagDataIndexNumber;
@@ -19,7 +19,7 @@ namespace MES.Jobs
         {
             _machineContext = machineContext;
 
-            _TagTrigger = OpcNodeCache.GetOrCreate("\"dataFinalAssembly\".\"Interface\".\"ToMES\".\"bScanned\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
+            _tagTrigger = OpcNodeCache.GetOrCreate("\"dataFinalAssembly\".\"Interface\".\"ToMES\".\"bScanned\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
             _tagDataDmc = OpcNodeCache.GetOrCreate("\"dataFinalAssembly\".\"Interface\".\"ToMES\".\"sDMC\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
             _tagDataProductionOrder = OpcNodeCache.GetOrCreate("\"dataFinalAssembly\".\"Interface\".\"ToMES\".\"sProductionOrder\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
             _tagDataIndexNumber = OpcNodeCache.GetOrCreate("\"dataFinalAssembly\".\"Interface\".\"ToMES\".\"sIndexNumber\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
@@ -34,12 +34,12 @@ namespace MES.Jobs
 
         public IEnumerable<OpcNodeId> GetReadTagNames()
         {
-            yield return _TagTrigger;
+            yield return _tagTrigger;
         }
 
         public void ValueChanged(ObcValueChange obcValueChange)
         {
-            if (obcValueChange.Tag.ValueAsString == _TagTrigger.ValueAsString) DataManager.TryCastGet(obcValueChange, ref trigger);
+            if (obcValueChange.Tag.ValueAsString == _tagTrigger.ValueAsString) DataManager.TryCastGet(obcValueChange, ref trigger);
         }
 
         public void Run()
@@ -48,11 +48,11 @@ namespace MES.Jobs
             if (!trigger.Quality) return;
             if (trigger.Timestamp == lastUsedTriggerDateTime) return;
             lastUsedTriggerDateTime = trigger.Timestamp;
-            StemCreate();
+            ProcessScan();
         }
 
 
-        private void StemCreate()
+        private void ProcessScan()
         {
             FinalAssemblyScanResponse response = new(_machineContext);
             bool success = false;

@@ -335,7 +335,7 @@ namespace MES.Jobs
 					return;
 				}
                 // Validation OK, finish response now.
-				response.CreateSuccessRequested();
+				response.SetSuccessRequested();
             }
 			catch (Exception ex)
 			{
@@ -408,7 +408,7 @@ namespace MES.Jobs
                 RecipeUpdated = true;
             }
 
-            public void CreateSuccessRequested()
+            public void SetSuccessRequested()
             {
                 Clear();
                 RecipeDataLoaded = true;

@@ -9,7 +9,7 @@ namespace MES.Jobs
 {
     internal class StemCreationJob : IJob
     {
-        private readonly OpcNodeId _TagTrigger;
+        private readonly OpcNodeId _tagTrigger;
 
         private readonly OpcNodeId _tagDataDmc;
         private readonly OpcNodeId _tagDataProductionOrder;
@@ -23,7 +23,7 @@ namespace MES.Jobs
         {
             _machineContext = machineContext;
 
-            _TagTrigger = OpcNodeCache.GetOrCreate("\"dataStemCreationMES\".\"Interface\".\"ToMES\".\"bStemCreate\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
+            _tagTrigger = OpcNodeCache.GetOrCreate("\"dataStemCreationMES\".\"Interface\".\"ToMES\".\"bStemCreate\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
             _tagDataDmc = OpcNodeCache.GetOrCreate("\"dataStemCreationMES\".\"Interface\".\"ToMES\".\"sDMC\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
             _tagDataProductionOrder = OpcNodeCache.GetOrCreate("\"dataStemCreationMES\".\"Interface\".\"ToMES\".\"sProductionOrder\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
             _tagDataIndexNumber = OpcNodeCache.GetOrCreate("\"dataStemCreationMES\".\"Interface\".\"ToMES\".\"sIndexNumber\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
@@ -35,12 +35,12 @@ namespace MES.Jobs
 
         public IEnumerable<OpcNodeId> GetReadTagNames()
         {
-            yield return _TagTrigger;
+            yield return _tagTrigger;
         }
 
         public void ValueChanged(ObcValueChange obcValueChange)
         {
-            if (obcValueChange.Tag.ValueAsString == _TagTrigger.ValueAsString)
+            if (obcValueChange.Tag.ValueAsString == _tagTrigger.ValueAsString)
             {
                 _ = DataManager.TryCastGet<bool>(obcValueChange, ref trigger);
             }

@@ -9,7 +9,7 @@ namespace MES.Jobs
 {
     internal class StemValidationJob : IJob
     {
-        private readonly OpcNodeId _TagTrigger;
+        private readonly OpcNodeId _tagTrigger;
 
         private readonly OpcNodeId _tagTriggerDataDmc;
 
@@ -26,7 +26,7 @@ namespace MES.Jobs
         {
             _machineContext = machineContext;
 
-            _TagTrigger = OpcNodeCache.GetOrCreate("\"dataStemValidationMES\".\"Interface\".\"ToMES\".\"bRequestStemValidation\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
+            _tagTrigger = OpcNodeCache.GetOrCreate("\"dataStemValidationMES\".\"Interface\".\"ToMES\".\"bRequestStemValidation\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
             _tagTriggerDataDmc = OpcNodeCache.GetOrCreate("\"dataStemValidationMES\".\"Interface\".\"ToMES\".\"sDMC\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
             tagResponseComplex = OpcNodeCache.GetOrCreate("\"dataStemValidationMES\".\"Interface\".\"FromMES\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
         }
@@ -45,12 +45,12 @@ namespace MES.Jobs
 
         public IEnumerable<OpcNodeId> GetReadTagNames()
         {
-            yield return _TagTrigger;
+            yield return _tagTrigger;
         }
 
         public void ValueChanged(ObcValueChange obcValueChange)
         {
-            if (obcValueChange.Tag.ValueAsString == _TagTrigger.ValueAsString)
+            if (obcValueChange.Tag.ValueAsString == _tagTrigger.ValueAsString)
             {
                 _ = DataManager.TryCastGet<bool>(obcValueChange, ref trigger);
             }

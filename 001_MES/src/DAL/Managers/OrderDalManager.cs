@@ -26,10 +26,10 @@ namespace MES.DAL
         {
             for (int i = 0; i < count; i++)
             {
-                var ii = startOrderNumber + i;
+                var orderNumber = startOrderNumber + i;
                 var dummyOrder = new Order
                 {
-                    OrderNumber = "O-" + ii,
+                    OrderNumber = "O-" + orderNumber,
                     CreatedDateTime = DateTime.UtcNow,
                     Finished = false,
                     FinishedDateTime = null,
@@ -40,7 +40,7 @@ namespace MES.DAL
       ""NodeIdValue"": ""\u0022dataOrderInfo\u0022.\u0022MES\u0022.\u0022NewOrder\u0022.\u0022Order\u0022.\u0022sOrderNumber\u0022"",
       ""NodeIdNamespaceIndex"": 3,
       ""Type"": 12,
-      ""Value"": ""{ii}""
+      ""Value"": ""{orderNumber}""
     }},
     {{
       ""NodeIdValue"": ""\u0022dataOrderInfo\u0022.\u0022MES\u0022.\u0022NewOrder\u0022.\u0022Order\u0022.\u0022sVariantName\u0022"",

@@ -12,7 +12,7 @@ namespace NiceLabelIntegrationService.Jobs;
 
 class FinalAssemblyScanJob : IJob
 {
-    private readonly OpcNodeId _TagTrigger;
+    private readonly OpcNodeId _tagTrigger;
     private readonly OpcNodeId _tagDataDmc;
     private readonly OpcNodeId _tagDataProductionOrder;
     private readonly OpcNodeId _tagDataIndexNumber;
@@ -21,7 +21,7 @@ class FinalAssemblyScanJob : IJob
     public FinalAssemblyScanJob(MachineContext machineContext)
     {
         _machineContext = machineContext;
-        _TagTrigger = OpcNodeCache.GetOrCreate("\"dataFinalAssembly\".\"Interface\".\"ToNiceLabel\".\"bScanned\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
+        _tagTrigger = OpcNodeCache.GetOrCreate("\"dataFinalAssembly\".\"Interface\".\"ToNiceLabel\".\"bScanned\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
         _tagDataDmc = OpcNodeCache.GetOrCreate("\"dataFinalAssembly\".\"Interface\".\"ToNiceLabel\".\"sDMC\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
         _tagDataProductionOrder = OpcNodeCache.GetOrCreate("\"dataFinalAssembly\".\"Interface\".\"ToNiceLabel\".\"sProductionOrder\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
         _tagDataIndexNumber = OpcNodeCache.GetOrCreate("\"dataFinalAssembly\".\"Interface\".\"ToNiceLabel\".\"sIndexNumber\"", _machineContext.Config.OpcUaConnection.NamespaceIndex);
@@ -29,7 +29,7 @@ class FinalAssemblyScanJob : IJob
 
     public IEnumerable<OpcNodeId> GetReadTagNames()
     {
-        yield return _TagTrigger;
+        yield return _tagTrigger;
     }
 
     ObcValue<bool> trigger;
@@ -42,7 +42,7 @@ class FinalAssemblyScanJob : IJob
 
     public void ValueChanged(ObcValueChange obcValueChange)
     {
-        if (obcValueChange.Tag.ValueAsString == _TagTrigger.ValueAsString)
+        if (obcValueChange.Tag.ValueAsString == _tagTrigger.ValueAsString)
         {
             DataManager.TryCastGet(obcValueChange, ref trigger);
         }
@@ -54,7 +54,7 @@ class FinalAssemblyScanJob : IJob
         if (!trigger.Quality) return;
         if (trigger.Timestamp == lastUsedTriggerDateTime) return;
         lastUsedTriggerDateTime = trigger.Timestamp;
-        StemCreate();
+        ProcessScan();
     }
 
     class FinalAssemblyScanResponse : ComplexNodeWithValues
@@ -117,10 +117,10 @@ class FinalAssemblyScanJob : IJob
         }
     }
 
-    private void StemCreate()
+    private void ProcessScan()
     {
         FinalAssemblyScanResponse response = new(_machineContext);
-        bool includeStackTraceInResponse = false;
+        bool success = false;
         try
         {
             if (!_machineContext.OpcUaManager.TryReadNodeValue(_tagDataDmc, out string dmc, out string err1))
@@ -185,13 +185,13 @@ class FinalAssemblyScanJob : IJob
             }
 
             response.SetSuccess(dmc, productionOrder, indexNumber);
-            includeStackTraceInResponse = true;
+            success = true;
             return;
         }
         catch (Exception ex)
         {
             Log.Error("Exception when getting order: " + ex.Message, _machineContext);
-            if (!includeStackTraceInResponse)
+            if (!success)
             {
                 response.SetError("Technical error: " + ex.Message);
             }

@@ -135,9 +135,9 @@ class NiceLabelDalManager
             cmd.Parameters.AddWithValue(FIELD_PO_NUMBER, poNumber);
             cmd.Parameters.AddWithValue(FIELD_UNIQUE_NUMBER, uniqueNumber);
 
-            var updateCommand = cmd.ExecuteNonQuery();
+            var updatedRows = cmd.ExecuteNonQuery();
 
-            if (updateCommand > 0)
+            if (updatedRows > 0)
             {
                 // Updated
                 return;
