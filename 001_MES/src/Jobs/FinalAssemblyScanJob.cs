@@ -122,7 +122,7 @@ namespace MES.Jobs
             {
                 IsEmpty = true;
                 _machineContext.OpcUaManager.WriteTag(_tagScanProcessed, false);
-                _machineContext.OpcUaManager.WriteTag(_tagAlarmCode, (short)1);
+                _machineContext.OpcUaManager.WriteTag(_tagAlarmCode, (short)AlarmCode.UnknownError);
                 _machineContext.OpcUaManager.WriteTag(_tagProductionOrder, "");
                 _machineContext.OpcUaManager.WriteTag(_tagDMC, "");
                 _machineContext.OpcUaManager.WriteTag(_tagIndexNumber, "");
@@ -132,7 +132,7 @@ namespace MES.Jobs
             public void SetError(string errorMessage)
             {
                 Log.Error($"FinalAssemblyScanResponse error: {errorMessage}", _machineContext);
-                _machineContext.OpcUaManager.WriteTag(_tagAlarmCode, (short)1);
+                _machineContext.OpcUaManager.WriteTag(_tagAlarmCode, (short)AlarmCode.UnknownError);
                 _machineContext.OpcUaManager.WriteTag(_tagProductionOrder, "");
                 _machineContext.OpcUaManager.WriteTag(_tagDMC, "");
                 _machineContext.OpcUaManager.WriteTag(_tagIndexNumber, "");
@@ -142,7 +142,7 @@ namespace MES.Jobs
             }
             public void SetSuccess(string dmc, string productionOrder, string stemIndexNumber)
             {
-                _machineContext.OpcUaManager.WriteTag(_tagAlarmCode, (short)0);
+                _machineContext.OpcUaManager.WriteTag(_tagAlarmCode, (short)AlarmCode.Success);
                 _machineContext.OpcUaManager.WriteTag(_tagProductionOrder, productionOrder);
                 _machineContext.OpcUaManager.WriteTag(_tagDMC, dmc);
                 _machineContext.OpcUaManager.WriteTag(_tagIndexNumber, stemIndexNumber);

@@ -86,7 +86,7 @@ class FinalAssemblyScanJob : IJob
 
             // Final assembly
             _machineContext.OpcUaManager.WriteTag(_tagScanProcessed, false);
-            _machineContext.OpcUaManager.WriteTag(_tagAlarmCode, (short)1); // 1 = Serious error
+            _machineContext.OpcUaManager.WriteTag(_tagAlarmCode, (short)AlarmCode.UnknownError);
             _machineContext.OpcUaManager.WriteTag(_tagProductionOrder, "");
             _machineContext.OpcUaManager.WriteTag(_tagDMC, "");
             _machineContext.OpcUaManager.WriteTag(_tagIndexNumber, "");
@@ -96,7 +96,7 @@ class FinalAssemblyScanJob : IJob
         {
             Log.Error("FinalAssemblyScanResponse error: " + errorMessage, _machineContext);
 
-            _machineContext.OpcUaManager.WriteTag(_tagAlarmCode, (short)1); // 1 = Serious error
+            _machineContext.OpcUaManager.WriteTag(_tagAlarmCode, (short)AlarmCode.UnknownError);
             _machineContext.OpcUaManager.WriteTag(_tagProductionOrder, "");
             _machineContext.OpcUaManager.WriteTag(_tagDMC, "");
             _machineContext.OpcUaManager.WriteTag(_tagIndexNumber, "");
@@ -107,7 +107,7 @@ class FinalAssemblyScanJob : IJob
 
         public void SetSuccess(string dmc, string productionOrder, string stemIndexNumber)
         {
-            _machineContext.OpcUaManager.WriteTag(_tagAlarmCode, (short)0); // 0 = No error
+            _machineContext.OpcUaManager.WriteTag(_tagAlarmCode, (short)AlarmCode.Success);
             _machineContext.OpcUaManager.WriteTag(_tagProductionOrder, productionOrder);
             _machineContext.OpcUaManager.WriteTag(_tagDMC, dmc);
             _machineContext.OpcUaManager.WriteTag(_tagIndexNumber, stemIndexNumber);
