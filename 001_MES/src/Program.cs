@@ -107,8 +107,7 @@ public class Program
 
             try
             {
-                bool hasArgumentUpgrade = HasArgument(args, "upgrade");
-                if (hasArgumentUpgrade)
+                if (HasArgument(args, "upgrade"))
                 {
                     Console.Write("Running migration... ");
                     using (MesContextManager mesContext = new MesContextManager())
@@ -140,7 +139,7 @@ public class Program
                 host.SetServiceName("MES");                       //Setting the Service Name                        
 
             });
-            Environment.ExitCode = (int)Convert.ChangeType(rc, rc.GetTypeCode());
+            Environment.ExitCode = (int)rc;
         }
         catch (Exception ex)
         {

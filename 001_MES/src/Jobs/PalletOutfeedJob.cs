@@ -181,12 +181,7 @@ namespace MES.Jobs
                     return;
                 }
 
-                var orderNumber = data.OrderNumber;
-                var palletID = data.PalletID;
-                var quantityWeldedValves = data.QuantityWeldedValves;
-                var variantName = data.VariantName;
-
-                if (string.IsNullOrEmpty(palletID))
+                if (string.IsNullOrEmpty(data.PalletID))
                 {
                     response.SetError("No Pallet ID was set");
                     return;
@@ -194,10 +189,10 @@ namespace MES.Jobs
 
                 var newPalletOutfeed = new PalletOutfeed
                 {
-                    OrderNumber = orderNumber,
-                    PalletID = palletID,
-                    QuantityWeldedValves = quantityWeldedValves,
-                    VariantName = variantName,
+                    OrderNumber = data.OrderNumber,
+                    PalletID = data.PalletID,
+                    QuantityWeldedValves = data.QuantityWeldedValves,
+                    VariantName = data.VariantName,
                 };
 
                 using var db = new MesContextManager(_machineContext);

@@ -389,7 +389,7 @@ namespace MES.Jobs
             {
 				Log.Error("ParameterResponse error: " + errorMessage, _machineContext);
                 Error = true;
-				ErrorCause = (errorMessage != null ? Extensions.TrimErrorMessage(errorMessage) : null) ?? "Unknown error";
+				ErrorCause = errorMessage?.TrimErrorMessage() ?? "Unknown error";
 
                 RecipeCreate = false;
                 RecipeDataLoaded = false;

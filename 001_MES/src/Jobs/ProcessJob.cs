@@ -201,7 +201,7 @@ namespace MES.Jobs
             {
                 Log.Error("ProcessResponse error: " + errorMessage, _machineContext);
                 Error = true;
-                ErrorCause = (errorMessage != null ? Extensions.TrimErrorMessage(errorMessage) : null) ?? "Unknown error";
+                ErrorCause = errorMessage?.TrimErrorMessage() ?? "Unknown error";
                 ProcessInfoStored = false;
             }
 

@@ -116,7 +116,7 @@ namespace MES.Jobs
                 {
                     response.SetError("Unknown error");
                 }
-                _ = _machineContext.OpcUaManager.TryWriteComplexNode(response, out List<string> errorMessages);
+                _ = _machineContext.OpcUaManager.TryWriteComplexNode(response, out _);
             }
         }
 

@@ -65,9 +65,7 @@ class Program
             .AddJsonFile($"appsettings.{serviceParameters.Instance}.json", optional: false)
             .Build();
 
-        IConfigurationSection sect = configuration.GetSection(serviceParameters.ConfigSection);
-
-        NiceLabelIntegrationConfig config = sect.Get<NiceLabelIntegrationConfig>();
+        NiceLabelIntegrationConfig config = configuration.GetSection(serviceParameters.ConfigSection).Get<NiceLabelIntegrationConfig>();
 
         NiceLabelIntegrationConfig.SetGlobalConfig(config);
 
@@ -75,7 +73,7 @@ class Program
         {
             host.Service<Service>(service =>
             {
-                service.ConstructUsing(() => { Service svc = new(); return svc; });
+                service.ConstructUsing(() => new Service());
                 service.WhenStarted(ss => ss.Start(config, serviceParameters, jobsFactory));
                 service.WhenStopped(ss => ss.Stop());
 
@@ -90,6 +88,6 @@ class Program
             host.SetServiceName("NiceLabelIntegrationService");
         });
 
-        Environment.ExitCode = (int)Convert.ChangeType(rc, rc.GetTypeCode());
+        Environment.ExitCode = (int)rc;
     }
 }

@@ -20,9 +20,7 @@ namespace MES.DAL
 
         private static void Update(MesContextManager db, FinalAssemblyScan dbFinalAssemblyScan)
         {
-            DateTime utcNow = DateTime.UtcNow;
-
-            dbFinalAssemblyScan.LastUpdatedDateTime = utcNow;
+            dbFinalAssemblyScan.LastUpdatedDateTime = DateTime.UtcNow;
         }
 
         private static void Create(MesContextManager db, FinalAssemblyScan finalAssemblyScan)

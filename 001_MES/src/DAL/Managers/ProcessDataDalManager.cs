@@ -10,10 +10,8 @@ namespace MES.DAL
             MesContextManager db,
             ProcessData processData)
         {
-            var now = DateTime.UtcNow;
-
             processData.Id = 0;
-            processData.CreatedDateTime = now;
+            processData.CreatedDateTime = DateTime.UtcNow;
 
             db.Add(processData);
         }

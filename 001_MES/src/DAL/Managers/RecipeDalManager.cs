@@ -10,10 +10,8 @@ namespace MES.DAL
             MesContextManager db,
             Recipe recipe)
         {
-            var now = DateTime.UtcNow;
-
             recipe.Id = 0;
-            recipe.CreatedDateTime = now;
+            recipe.CreatedDateTime = DateTime.UtcNow;
             recipe.Version = 1;
 
             db.Add(recipe);
@@ -24,8 +22,6 @@ namespace MES.DAL
             string indexName,
             string data)
         {
-            var now = DateTime.UtcNow;
-
             var current = GetLatest(db, indexName);
             if (current == null)
             {
@@ -34,7 +30,7 @@ namespace MES.DAL
 
             var recipe = current.Clone();
             recipe.Id = 0;
-            recipe.CreatedDateTime = now;
+            recipe.CreatedDateTime = DateTime.UtcNow;
             recipe.Version = current.Version + 1;
             recipe.DataJson = data;
 

@@ -91,8 +91,7 @@ class NiceLabelDalManager
         if (!reader.Read()) return null;
 
         int iPrinted = reader.GetOrdinal(FIELD_PRINTED);
-        ScanDataPrintedStatus status = (ScanDataPrintedStatus)reader.GetInt32(iPrinted);
-        return status;
+        return (ScanDataPrintedStatus)reader.GetInt32(iPrinted);
     }
 
     public ScanDataPrintedStatus? WaitForStatusResponse(SqlConnection con, string poNumber, string uniqueNumber, string indexNumber)
@@ -151,7 +150,7 @@ class NiceLabelDalManager
             cmd.Parameters.AddWithValue(FIELD_PO_NUMBER, poNumber);
             cmd.Parameters.AddWithValue(FIELD_UNIQUE_NUMBER, uniqueNumber);
 
-            int insertCommand = cmd.ExecuteNonQuery();
+            cmd.ExecuteNonQuery();
         }
     }
 }
