@@ -65,21 +65,21 @@ namespace MES.Jobs
                 using (MesContextManager db = new(_machineContext))
                 {
                     // Get Input from Tag
-                    if (!_machineContext.OpcUaManager.TryReadNodeValue<string>(_tagDataDmc, out string? dmc, out string? resultDmc))
+                    if (!_machineContext.OpcUaManager.TryReadNodeValue<string>(_tagDataDmc, out string? dmc, out string? dmcError))
                     {
-                        response.SetError("Could not read DMC value: " + resultDmc);
+                        response.SetError("Could not read DMC value: " + dmcError);
                         return;
                     }
 
-                    if (!_machineContext.OpcUaManager.TryReadNodeValue<string>(_tagDataProductionOrder, out string? productionOrder, out string? resultProductionOrder))
+                    if (!_machineContext.OpcUaManager.TryReadNodeValue<string>(_tagDataProductionOrder, out string? productionOrder, out string? productionOrderError))
                     {
-                        response.SetError("Could not read DMC value: " + resultProductionOrder);
+                        response.SetError("Could not read DMC value: " + productionOrderError);
                         return;
                     }
 
-                    if (!_machineContext.OpcUaManager.TryReadNodeValue<string>(_tagDataIndexNumber, out string? indexNumber, out string? resultStemIndexNumber))
+                    if (!_machineContext.OpcUaManager.TryReadNodeValue<string>(_tagDataIndexNumber, out string? indexNumber, out string? indexNumberError))
                     {
-                        response.SetError("Could not read DMC value: " + resultStemIndexNumber);
+                        response.SetError("Could not read DMC value: " + indexNumberError);
                         return;
                     }
 

@@ -75,9 +75,9 @@ namespace MES.Jobs
 
                 using (MesContextManager db = new(_machineContext))
                 {
-                    if (!_machineContext.OpcUaManager.TryReadNodeValue(_tagTriggerDataDmc, out string? dmc, out string? resultDmc))
+                    if (!_machineContext.OpcUaManager.TryReadNodeValue(_tagTriggerDataDmc, out string? dmc, out string? dmcError))
                     {
-                        response.SetError("Could not read DMC value: " + resultDmc);
+                        response.SetError("Could not read DMC value: " + dmcError);
                         return;
                     }
 

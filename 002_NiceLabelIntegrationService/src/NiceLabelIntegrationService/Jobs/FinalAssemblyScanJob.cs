@@ -123,19 +123,19 @@ class FinalAssemblyScanJob : IJob
         bool success = false;
         try
         {
-            if (!_machineContext.OpcUaManager.TryReadNodeValue(_tagDataDmc, out string dmc, out string err1))
+            if (!_machineContext.OpcUaManager.TryReadNodeValue(_tagDataDmc, out string dmc, out string dmcError))
             {
-                response.SetError("Could not read DMC value: " + err1);
+                response.SetError("Could not read DMC value: " + dmcError);
                 return;
             }
-            if (!_machineContext.OpcUaManager.TryReadNodeValue(_tagDataProductionOrder, out string productionOrder, out string err2))
+            if (!_machineContext.OpcUaManager.TryReadNodeValue(_tagDataProductionOrder, out string productionOrder, out string productionOrderError))
             {
-                response.SetError("Could not read Production order value: " + err2);
+                response.SetError("Could not read Production order value: " + productionOrderError);
                 return;
             }
-            if (!_machineContext.OpcUaManager.TryReadNodeValue(_tagDataIndexNumber, out string indexNumber, out string err3))
+            if (!_machineContext.OpcUaManager.TryReadNodeValue(_tagDataIndexNumber, out string indexNumber, out string indexNumberError))
             {
-                response.SetError("Could not read Index number value: " + err3);
+                response.SetError("Could not read Index number value: " + indexNumberError);
                 return;
             }
 
